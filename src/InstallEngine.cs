@@ -72,7 +72,7 @@ namespace DranoTra {
             string full = Path.GetFullPath(Path.Combine(root, clean));
             // The trailing separator stops a sibling such as "C:\App2" from passing as inside
             // "C:\App".
-            if (!full.StartsWith(root.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("文件路径越过了安装目录。");
+            if (!full.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("文件路径越过了安装目录。");
             NoReparseAncestors(full);
             return full;
         }
@@ -231,10 +231,9 @@ namespace DranoTra {
                         cancel.ThrowIfCancellationRequested();
                         if (entry.FullName.EndsWith("/")) continue;
                         if (!entry.FullName.StartsWith("OBVORA/", StringComparison.Ordinal)) throw new InvalidDataException("安装包包含未知文件。");
-                        // The entry name is cut after its first five characters, though the
-                        // required prefix checked above is nine characters long; the remainder is
-                        // validated by RelativePath and must then match a manifest key exactly.
-                        string rel = RelativePath(entry.FullName.Substring(5));
+                        // The required prefix checked above is cut off; the remainder is validated
+                        // by RelativePath and must then match a manifest key exactly.
+                        string rel = RelativePath(entry.FullName.Substring("OBVORA/".Length));
                         PackageFile file;
                         // Each archive entry must be listed in the package, appear only once, and
                         // declare the listed size; seen.Count is compared with map.Count after the

@@ -16,9 +16,7 @@ namespace DranoTra {
     // --target and --log take the next argument and throw if it is missing. Any other unknown word
     // throws.
     switch(args[i]){case "--uninstall":a.Uninstall=true;break;case "--test-mode":a.TestMode=true;break;case "--silent":a.Silent=true;break;case "--preview":a.Preview=true;break;case "--test-run":a.TestRun=true;break;case "--no-desktop":a.NoDesktop=true;break;case "--close-running":a.CloseRunning=true;break;case "--target":if(++i>=args.Length)throw new ArgumentException("缺少安装目录。");a.Target=args[i];break;case "--log":if(++i>=args.Length)throw new ArgumentException("缺少日志路径。");a.Log=args[i];break;default:throw new ArgumentException("未知启动参数。");}}
-   // Uninstall is forced on whatever flags were given, so RunSilent always takes the uninstall
-   // branch and Install is never reached from the command line.
-   a.Uninstall=true; if(a.TestMode&&String.IsNullOrEmpty(a.Target))throw new ArgumentException("测试模式必须指定隔离目录。"); if(a.TestRun&&!a.TestMode)throw new ArgumentException("自动验收必须在隔离测试模式下运行。");return a;}
+   if(a.TestMode&&String.IsNullOrEmpty(a.Target))throw new ArgumentException("测试模式必须指定隔离目录。"); if(a.TestRun&&!a.TestMode)throw new ArgumentException("自动验收必须在隔离测试模式下运行。");return a;}
  }
  internal static class Program {
   public static readonly JavaScriptSerializer Json=new JavaScriptSerializer{MaxJsonLength=4*1024*1024}; public static Arguments Options; public static string Cache;
@@ -46,7 +44,7 @@ namespace DranoTra {
       string loader=Path.Combine(Cache,"WebView2Loader.dll"); if(!File.Exists(loader))Resources.Copy("WebView2Loader.dll",loader);SetDllDirectory(Cache);return RunWindow();
     }catch(Exception ex){WriteLog(new{type="error",message=ex.Message});if(Options==null||!Options.Silent)MessageBox.Show(ex.Message,"OBVORA 去水印安装",MessageBoxButtons.OK,MessageBoxIcon.Warning);return 1;}
   }
-  public static InstallEngine Engine(Action<ProgressInfo> report){var package=Json.Deserialize<PackageInfo>(Resources.Text("package.json"));return new InstallEngine(package,null,null,report);}
+  public static InstallEngine Engine(Action<ProgressInfo> report){var package=Json.Deserialize<PackageInfo>(Resources.Text("package.json"));return new InstallEngine(package,()=>Resources.Open("payload.zip"),()=>File.OpenRead(Assembly.GetExecutingAssembly().Location),report);}
   private static int RunSilent(){try{InstallEngine engine=Engine(info=>WriteLog(info));Options.Target=Options.Target??DefaultTarget();if(Options.Uninstall)engine.Uninstall(Options.Target,Options.TestMode);else engine.Install(new InstallOptions{Target=Options.Target,TestMode=Options.TestMode,DesktopShortcut=!Options.NoDesktop,CloseRunning=Options.CloseRunning},System.Threading.CancellationToken.None);WriteLog(new{type="success",target=Options.Target});return 0;}catch(Exception ex){WriteLog(new{type="error",message=ex.Message});return 1;}}
   public static string DefaultTarget(){return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"HEMU去水印");}
   /// <summary>
