@@ -1,13 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
-using System.Security.Principal;
 using System.Threading;
+using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.WinForms;
-using WebScriptSerializer = System.Web.Script.Serialization.JavaScriptSerializer;
 
 namespace DranoTra {
   public class PackageFile { public string Path; public long Size; public string Sha256;}
@@ -32,7 +30,7 @@ namespace DranoTra {
   /// refused while it runs, so no install is left half done.
   /// </summary>
   public class InstallerWindow : Form {
-    readonly WebView2 view=new WebView2{Dock=DockStyle.Fill}; readonly WebScriptSerializer json=Program.Json; InstallEngine engine; string initial; CancellationTokenSource cancel; bool busy;
+    readonly WebView2 view=new WebView2{Dock=DockStyle.Fill}; readonly JavaScriptSerializer json=Program.Json; InstallEngine engine; string initial; CancellationTokenSource cancel; bool busy;
     public InstallerWindow(){Text="OBVORA 去水印安装";ClientSize=new System.Drawing.Size(640,460);Controls.Add(view);FormClosing+=(s,e)=>e.Cancel=busy;Load+=async delegate{
       try{engine=Program.Engine(Report);var environment=await CoreWebView2Environment.CreateAsync(null,Path.Combine(Program.Cache,"WebView2"));await view.EnsureCoreWebView2Async(environment);
         view.CoreWebView2.WebMessageReceived+=(s,e)=>Receive(json.Deserialize<Dictionary<string,object>>(e.WebMessageAsJson));view.CoreWebView2.NavigationCompleted+=(s,e)=>Ready();view.CoreWebView2.NavigateToString(Resources.Text("installer.html"));}
