@@ -215,7 +215,7 @@ namespace DranoTra {
             List<string> createdShortcuts = new List<string>();
             Dictionary<string, byte[]> replacedShortcuts = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
             bool completed = false;
-            bool registeredFailure = false;
+            bool registryChanged = false;
             Dictionary<string, object> registryBackup = ReadRegistry(target, options.TestMode, !options.TestMode);
             Directory.CreateDirectory(stage);
             Directory.CreateDirectory(backup);
@@ -312,7 +312,7 @@ namespace DranoTra {
                 installed.Add(ManifestName);
                 // This flag is set before Register so that a failure part way through registration
                 // still restores the registry values captured earlier.
-                registeredFailure = true;
+                registryChanged = true;
                 Register(record);
                 // Once registration succeeds the install counts as complete, and a later failure
                 // while removing the old location no longer rolls back the new one.
@@ -332,7 +332,7 @@ namespace DranoTra {
                     // registry, then installed files, then the originals moved back from backup.
                     foreach (string shortcut in createdShortcuts) if (IsOwnedShortcut(shortcut, target, options.TestMode)) File.Delete(shortcut);
                     foreach (KeyValuePair<string, byte[]> shortcut in replacedShortcuts) File.WriteAllBytes(shortcut.Key, shortcut.Value);
-                    if (registeredFailure) RestoreRegistry(target, options.TestMode, registryBackup, !options.TestMode);
+                    if (registryChanged) RestoreRegistry(target, options.TestMode, registryBackup, !options.TestMode);
                     foreach (string rel in ((IEnumerable<string>)installed).Reverse()) { string remove = Within(target, rel); if (File.Exists(remove)) File.Delete(remove); }
                     foreach (string rel in ((IEnumerable<string>)movedBackup).Reverse()) { string restore = Within(target, rel); Directory.CreateDirectory(Path.GetDirectoryName(restore)); File.Move(Within(backup, rel), restore); }
                     RemoveEmptyDirectories(target, installed.Concat(movedBackup));
