@@ -418,7 +418,7 @@ namespace DranoTra {
         private static void Register(InstallRecord record) {
             using (RegistryKey key = RegistryHive(record.TestMode, record.MachineWide).CreateSubKey(KeyFor(record.Root, record.TestMode))) {
                 key.SetValue("InstallLocation", record.Root); key.SetValue("DisplayName", DisplayName); key.SetValue("DisplayVersion", record.Version);
-                key.SetValue("Publisher", "OBVORA"); key.SetValue("InstallLocation", record.Root); key.SetValue("DisplayIcon", Path.Combine(record.Root, "OBVORA.exe"));
+                key.SetValue("Publisher", "OBVORA"); key.SetValue("DisplayIcon", Path.Combine(record.Root, "OBVORA.exe"));
                 string quoted = "\"" + Path.Combine(record.Root, UninstallerName) + "\" --uninstall";
                 key.SetValue("UninstallString", quoted); key.SetValue("QuietUninstallString", quoted + " --silent");
                 key.SetValue("NoModify", 1, RegistryValueKind.DWord); key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
