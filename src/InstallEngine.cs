@@ -384,7 +384,7 @@ namespace DranoTra {
             Emit(0, "正在卸载 OBVORA 去水印", "只移除应用文件，保留个人文档与规则", false);
             int i = 0;
             // Progress is emitted after every 12 files and the file-removal phase covers 0 to 95
-            // percent. For 10 of 120 files… at file 60 it reports 60 * 95 / 120 = 47.
+            // percent. With 120 files, at file 60 it reports 60 * 95 / 120 = 47.
             foreach (PackageFile f in record.Files) { string p = Within(target, f.Path); if (File.Exists(p)) File.Delete(p); if (++i % 12 == 0) Emit(i * 95 / record.Files.Count, "正在卸载 OBVORA 去水印", "正在移除应用文件", false); }
             foreach (string shortcut in record.Shortcuts) if (IsOwnedShortcut(shortcut, target, testMode)) File.Delete(shortcut);
             // Passing null removes the uninstall key without writing replacement values, and only
