@@ -46,7 +46,7 @@ namespace DranoTra {
   }
   public static InstallEngine Engine(Action<ProgressInfo> report){var package=Json.Deserialize<PackageInfo>(Resources.Text("package.json"));return new InstallEngine(package,()=>Resources.Open("payload.zip"),()=>File.OpenRead(Assembly.GetExecutingAssembly().Location),report);}
   private static int RunSilent(){try{InstallEngine engine=Engine(info=>WriteLog(info));Options.Target=Options.Target??DefaultTarget();if(Options.Uninstall)engine.Uninstall(Options.Target,Options.TestMode);else engine.Install(new InstallOptions{Target=Options.Target,TestMode=Options.TestMode,DesktopShortcut=!Options.NoDesktop,CloseRunning=Options.CloseRunning},System.Threading.CancellationToken.None);WriteLog(new{type="success",target=Options.Target});return 0;}catch(Exception ex){WriteLog(new{type="error",message=ex.Message});return 1;}}
-  public static string DefaultTarget(){return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),"HEMU去水印");}
+  public static string DefaultTarget(){return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),InstallEngine.InstallFolderName);}
   /// <summary>
   /// Without a log path this does nothing. UTF-8 is written without a BOM so every line is bare
   /// JSON.
